@@ -346,7 +346,6 @@ namespace McAfeeVS
                     // true.
                     buildLD = key.GetValue(MCAFEE_BUILDLD).ToString();
                     build = key.GetValue(MCAFEE_BUILD).ToString();
-                    key.Close();
                 }
 
                 if (!string.IsNullOrEmpty(buildLD) && !string.IsNullOrEmpty(build))
@@ -365,6 +364,13 @@ namespace McAfeeVS
             }
             catch
             {
+            }
+            finally
+            {
+                if (key != null)
+                {
+                    key.Close();
+                }
             }
 
             return returnValue;
@@ -435,8 +441,13 @@ namespace McAfeeVS
                 // Scan the local drive.
                 int ret = this.mss.Scan(scanCallback);
 
-                // Wait for the scan to complete before continuing.
-                this.scanComplete.WaitOne();
+                // Wait for the scan to complete before continuing. A scan that did not start
+                // reports no status to wait for.
+                if (ret == 0)
+                {
+                    this.scanComplete.WaitOne();
+                }
+
                 this.logger.Log("Scan function result code is: " + ret.ToString(), Category.Info, Priority.Medium);
             }
             catch (Exception e)
@@ -478,12 +489,9 @@ namespace McAfeeVS
                     break;
             }
 
-            // The two failure statuses do not set the handle. Every other status releases
-            // StartVirusScan.
-            if (scanResult)
-            {
-                this.scanComplete.Set();
-            }
+            // Every status releases StartVirusScan. The two failure statuses leave the success
+            // flag false.
+            this.scanComplete.Set();
 
             // This always returns true, so the engine is always told to keep scanning.
             return true;

@@ -128,7 +128,7 @@ namespace MssPlugin
 
         /// <summary>
         /// Reads every file under MSS_ROOT outside the app folder on the calling thread and reports each
-        /// infected one, then the end of the scan.
+        /// infected one, then the end of the scan: failed when a file can't be read.
         /// </summary>
         /// <param name="callback">receives the statuses</param>
         /// <returns>0</returns>
@@ -137,6 +137,7 @@ namespace MssPlugin
             this.aborted = false;
             this.scanning = true;
             int infected = 0;
+            ScanStatus end = ScanStatus.SCAN_STATUS_COMPLETED;
             try
             {
                 string skip = this.appDir + Path.DirectorySeparatorChar;
@@ -160,13 +161,17 @@ namespace MssPlugin
                     }
                 }
             }
+            catch (IOException)
+            {
+                end = ScanStatus.SCAN_STATUS_FAILED;
+            }
             finally
             {
                 this.scanning = false;
                 this.infectedCount = infected;
             }
 
-            callback((int)ScanStatus.SCAN_STATUS_COMPLETED);
+            callback((int)end);
             return 0;
         }
 

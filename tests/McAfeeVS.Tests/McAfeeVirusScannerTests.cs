@@ -130,6 +130,22 @@ namespace McAfeeVS.Tests
         }
 
         /// <summary>
+        /// Basic virus check: a scan that fails on a file it can't read ends the check with the hidden tile.
+        /// </summary>
+        [Fact]
+        public void CheckEndsWhenTheScanFails()
+        {
+            IVirusCheckMechanism scanner = this.Drive(1 | 64, true, false);
+            Process.Start("ln", "-s missing " + Path.Combine(this.root, "link.txt")).WaitForExit();
+            BasicVirusCheckResult result = null;
+            Thread check = new Thread(() => result = scanner.BasicVirusCheckForOneClickCare());
+            check.IsBackground = true;
+            check.Start();
+            Assert.True(check.Join(TimeSpan.FromSeconds(10)));
+            Assert.Equal("HideAntimalware", result.TestCommand);
+        }
+
+        /// <summary>
         /// Cancel: the scan stops before the infected file, and the check still returns its tile.
         /// </summary>
         [Fact]
