@@ -467,8 +467,6 @@ namespace McAfeeVS
         /// <returns>will return whether the scanning is successful or not</returns>
         private bool OnScanStatusCallback(int status)
         {
-            // Tell the caller to keep scanning.
-            bool scanResult = true;
             // Only SCAN_STATUS_COMPLETED sets the success flag. Found-malware and other statuses
             // leave it unchanged.
             switch (status)
@@ -477,10 +475,8 @@ namespace McAfeeVS
                     this.scanResult = true;
                     break;
                 case (int)ScanStatus.SCAN_STATUS_FAILED_TO_INITIALIZE:
-                    scanResult = false;
                     break;
                 case (int)ScanStatus.SCAN_STATUS_FAILED:
-                    scanResult = false;
                     break;
                 case (int)ScanStatus.SCAN_STATUS_FOUND_MALWARE:
                     break;
@@ -489,8 +485,7 @@ namespace McAfeeVS
                     break;
             }
 
-            // Every status releases StartVirusScan. The two failure statuses leave the success
-            // flag false.
+            // Every status, a failure too, releases StartVirusScan.
             this.scanComplete.Set();
 
             // This always returns true, so the engine is always told to keep scanning.
