@@ -47,11 +47,11 @@ namespace McAfeeVS
         /// <summary>
         ///  The DllImport of wscapi.dll 
         /// </summary>
-        /// <param name="x">int value for checking antivirus software</param>
-        /// <param name="y">int value for checking antivirus status</param>
+        /// <param name="providers">int value for checking antivirus software</param>
+        /// <param name="health">int value for checking antivirus status</param>
         /// <returns>int value whether the antivirus software is installed or not</returns>
         [DllImport("wscapi.dll", EntryPoint = "WscGetSecurityProviderHealth")]
-        internal static extern int WscGetSecurityProviderHealth(int x, ref int y);
+        internal static extern int WscGetSecurityProviderHealth(int providers, ref int health);
 
         #endregion
 
