@@ -693,7 +693,7 @@ namespace McAfeeVS
                 int wscHealth = -1;
                 // This asks for the combined antivirus health from Windows Security Center, not
                 // this engine's own status.
-                int wscApi = WscGetSecurityProviderHealth(WSC_ANTIVIRUS, ref wscHealth);
+                WscGetSecurityProviderHealth(WSC_ANTIVIRUS, ref wscHealth);
                 if (wscHealth == WSC_GOOD)
                 {
                     retValue = true;
